@@ -322,9 +322,9 @@ namespace SyreVex._3
                     // Last() is read inside the lock so it refers to the entry just added by this
                     // callback.
                     pingResponses.Last().DisplayPing();
+                    csvList.Add(pingResponses.Last().ToCsv());
+                    successList.Add(ip);
                 }
-                csvList.Add(pingResponses.Last().ToCsv());
-                successList.Add(ip);
                 // lockObj guards only the up counter. It is separate from lockObj1.
                 lock (lockObj)
                 {

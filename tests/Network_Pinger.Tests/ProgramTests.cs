@@ -74,6 +74,20 @@ namespace SyreVex._3.Tests
         }
 
         [Fact]
+        public void ManyHostsAnsweringAtOnceAreEachWrittenOnce()
+        {
+            var hosts = Enumerable.Range(1, 4).SelectMany(a => Enumerable.Range(1, 250).Select(b => "127.0." + a + "." + b)).ToArray();
+            File.WriteAllLines(Path.Combine(folder, "hosts.txt"), hosts);
+
+            Run();
+
+            string[] rows = Read("success.csv").Skip(1).ToArray();
+            Assert.Equal(1000, rows.Length);
+            Assert.Equal(1000, rows.Distinct().Count());
+            Assert.Equal(1000, Read("success.txt").Length);
+        }
+
+        [Fact]
         public void MissingHostsFileExitsWithoutResultFiles()
         {
             var (output, exitCode) = Run();
