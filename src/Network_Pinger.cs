@@ -229,16 +229,17 @@ namespace SyreVex._3
 
                 try
                 {
+                    // The count is added before sending, as the callback can signal before
+                    // SendAsync returns. A host line that throws gets no callback, so the catch
+                    // signals its count.
+                    countdown.AddCount();
                     // Timeout is 50 ms. The host text is passed as user state so the callback can
                     // tell which line of hosts.txt it belongs to.
                     p.SendAsync(hostname, 50, hostname);
-                    // The count is added only after SendAsync returns without throwing. A host
-                    // line that throws gets no callback, so it must not add a count that nothing
-                    // will signal.
-                    countdown.AddCount();
                 }
                 catch
                 {
+                    countdown.Signal();
                     Console.WriteLine("Encounted null or space in file!");
                 }
             }

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SyreVex._3.Tests
@@ -20,11 +21,11 @@ namespace SyreVex._3.Tests
             Directory.Delete(folder, true);
         }
 
-        (string output, int exitCode) Run()
+        (string output, int exitCode) Run(string workingDirectory = null)
         {
             var start = new ProcessStartInfo("unshare")
             {
-                WorkingDirectory = folder,
+                WorkingDirectory = workingDirectory ?? folder,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
             };
@@ -85,6 +86,26 @@ namespace SyreVex._3.Tests
             Assert.Equal(1000, rows.Length);
             Assert.Equal(1000, rows.Distinct().Count());
             Assert.Equal(1000, Read("success.txt").Length);
+        }
+
+        [Fact]
+        public void SweepsRunningTogetherReportEveryHostThatFailsAtOnce()
+        {
+            // 127.255.255.255 fails as it is sent; eight sweeps at once make its callback often
+            // run before the loop goes on.
+            string[] folders = Enumerable.Range(1, 8).Select(i => Directory.CreateDirectory(Path.Combine(folder, "sweep" + i)).FullName).ToArray();
+            foreach (string dir in folders)
+                File.WriteAllLines(Path.Combine(dir, "hosts.txt"), Enumerable.Repeat("127.255.255.255", 1000));
+
+            var runs = folders.Select(dir => Task.Factory.StartNew(() => Run(dir), TaskCreationOptions.LongRunning)).ToArray();
+
+            for (int i = 0; i < folders.Length; i++)
+            {
+                var (output, exitCode) = runs[i].Result;
+                Assert.Equal(0, exitCode);
+                Assert.DoesNotContain("Encounted null or space in file!", output);
+                Assert.Equal(1000, File.ReadAllLines(Path.Combine(folders[i], "failure.txt")).Length);
+            }
         }
 
         [Fact]
