@@ -351,9 +351,6 @@ namespace SyreVex._3
                     Console.ForegroundColor = ConsoleColor.White;
                 }
             }
-            // Each completed ping signals exactly once, whatever its outcome, to match the
-            // AddCount made when it was sent.
-            countdown.Signal();
             if (e.Reply != null && e.Reply.Status != IPStatus.Success)
             {
 
@@ -368,6 +365,9 @@ namespace SyreVex._3
                     Console.ForegroundColor = ConsoleColor.White;
                 }
             }
+            // Each completed ping signals exactly once, whatever its outcome, to match the
+            // AddCount made when it was sent.
+            countdown.Signal();
         }
     }
 }
