@@ -240,6 +240,7 @@ namespace SyreVex._3
                 catch
                 {
                     countdown.Signal();
+                    p.Dispose();
                     Console.WriteLine("Encounted null or space in file!");
                 }
             }
@@ -365,6 +366,7 @@ namespace SyreVex._3
                     Console.ForegroundColor = ConsoleColor.White;
                 }
             }
+            ((Ping)sender).Dispose();
             // Each completed ping signals exactly once, whatever its outcome, to match the
             // AddCount made when it was sent.
             countdown.Signal();
