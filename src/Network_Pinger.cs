@@ -159,8 +159,8 @@ namespace SyreVex._3
             Console.WriteLine("Parallel ping sweep of {0} hosts starting. Please wait.", lines.Length);
 
             // failure.txt is removed and then recreated empty below, so each run starts a fresh
-            // failure list.
-            File.Delete(@"failure.txt");
+            // failure list. A file that can't be removed is reported by that write.
+            try { File.Delete(@"failure.txt"); } catch { }
             // Truncating first detects a locked file, such as one open in a spreadsheet, before
             // any pings are sent.
             try { File.WriteAllText(@"success.csv", ""); }
