@@ -220,12 +220,11 @@ namespace SyreVex._3
             Stopwatch stopWatch = new Stopwatch();
             stopWatch.Start();
 
-            foreach (string Hosts in lines)
+            foreach (string hostname in lines)
             {
-                string hostname = Hosts;
                 Ping p = new Ping();
 
-                p.PingCompleted += new PingCompletedEventHandler(p_PingCompleted);
+                p.PingCompleted += p_PingCompleted;
 
                 try
                 {
