@@ -50,8 +50,7 @@ namespace SyreVex._3
         /// </summary>
         public string ToCsv()
         {
-            string s = String.Format("{0},{1},{2}", ipaddress, dnsname, responsetime);
-            return s;
+            return String.Format("{0},{1},{2}", ipaddress, dnsname, responsetime);
         }
 
         /// <summary>
@@ -100,8 +99,7 @@ namespace SyreVex._3
 
             // The file is looked up relative to the current working directory, not the
             // executable's folder.
-            var file_exists = File.Exists(@"hosts.txt");
-            if (!file_exists)
+            if (!File.Exists(@"hosts.txt"))
             {
                 Console.ForegroundColor = ConsoleColor.Red;
                 Console.WriteLine("\nError, hosts.txt does not exist.");
@@ -256,8 +254,7 @@ namespace SyreVex._3
             // Elapsed time covers sending, replies, timeouts and name lookups. For example, 200
             // hosts that all time out still finish in about 50 ms plus the per-host scheduling
             // time.
-            string ts = Convert.ToString(stopWatch.ElapsedMilliseconds);
-            Console.WriteLine("\nTook {0} milliseconds. {1} hosts active.", ts, upCount);
+            Console.WriteLine("\nTook {0} milliseconds. {1} hosts active.", stopWatch.ElapsedMilliseconds, upCount);
 
 
             // Successful results are written only after every ping has finished, in the order the
@@ -298,9 +295,8 @@ namespace SyreVex._3
                 catch (SocketException)
                 {
                     // If resolution fails, the host text from the file is used as the name.
-                    name = ip.ToString();
+                    name = ip;
                 }
-                bool foundname = false;
                 // lockObj1 serialises console colour changes and file appends across concurrent
                 // callbacks, so coloured lines and file writes from different hosts do not
                 // interleave.
