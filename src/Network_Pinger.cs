@@ -68,8 +68,8 @@ namespace SyreVex._3
     class Program
     {
         static int upCount = 0;
-        static object lockObj = new object();
-        static object lockObj1 = new object();
+        static object upCountLock = new object();
+        static object outputLock = new object();
         const bool resolveNames = true;
         static CountdownEvent countdown;
         static List<string> csvList = new List<string>();
@@ -261,14 +261,14 @@ namespace SyreVex._3
             // replies arrived, not in file order.
             using (StreamWriter sw = new StreamWriter(@"success.csv", true))
             {
-                foreach (string thisx in csvList)
-                    sw.WriteLine(thisx);
+                foreach (string row in csvList)
+                    sw.WriteLine(row);
             }
 
             using (StreamWriter sw = new StreamWriter(@"success.txt", true))
             {
-                foreach (string thisx in successList)
-                    sw.WriteLine(thisx);
+                foreach (string host in successList)
+                    sw.WriteLine(host);
             }
 
             Thread.Sleep(500);
@@ -297,10 +297,10 @@ namespace SyreVex._3
                     // If resolution fails, the host text from the file is used as the name.
                     name = ip;
                 }
-                // lockObj1 serialises console colour changes and file appends across concurrent
+                // outputLock serialises console colour changes and file appends across concurrent
                 // callbacks, so coloured lines and file writes from different hosts do not
                 // interleave.
-                lock (lockObj1)
+                lock (outputLock)
                 {
                     // Any earlier entry for the same host that is not yet marked successful is
                     // updated in place before a new entry is added.
@@ -322,15 +322,15 @@ namespace SyreVex._3
                     csvList.Add(pingResponses.Last().ToCsv());
                     successList.Add(ip);
                 }
-                // lockObj guards only the up counter. It is separate from lockObj1.
-                lock (lockObj)
+                // upCountLock guards only the up counter. It is separate from outputLock.
+                lock (upCountLock)
                 {
                     upCount++;
                 }
             }
             else if (e.Reply == null)
             {
-                lock (lockObj1)
+                lock (outputLock)
                 {
                     Console.ForegroundColor = ConsoleColor.Red;
                     Console.WriteLine("Pinging {0} failed. (DNS Lookup Failed)", ip);
@@ -350,7 +350,7 @@ namespace SyreVex._3
             if (e.Reply != null && e.Reply.Status != IPStatus.Success)
             {
 
-                lock (lockObj1)
+                lock (outputLock)
                 {
                     Console.ForegroundColor = ConsoleColor.Red;
                     Console.WriteLine("{0} is down", ip);
